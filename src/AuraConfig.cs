@@ -124,3 +124,64 @@ internal class GlowConfig
     public ConfigEntry<GlowShape> Shape;
     public Color FallbackColor;
 }
+
+/// <summary>
+/// The keys a hotkey can be bound to, each spelt as its KeyCode name, because Hotkey.KeyCode parses
+/// it by name.
+/// </summary>
+internal enum HotkeyKey
+{
+    None,
+    F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+    Insert, Delete, Home, End, PageUp, PageDown, LeftControl,
+    A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+    Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+    Keypad0, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+}
+
+internal enum HotkeyModifier { None, Shift, Control, Alt }
+
+internal enum EditHighlight { Overlay, Glow, Off }
+
+internal enum GlowShape { Round, Square }
+
+internal enum FlashShape { Star, Square }
+
+/// <summary>
+/// The ready sounds in the order of AuraConfig.SoundPath; Custom plays the CustomEvent path.
+/// </summary>
+internal enum SoundChoice
+{
+    T01_SpellUnlocked,
+    T02_JewelEquip,
+    T03_ChargeTick,
+    T04_ImportantSelect,
+    T05_TraderPurchase,
+    T06_JewelcraftDone,
+    T07_FusionForgeDone,
+    T08_JewelUnequip,
+    T09_Whisper_MPCaution,
+    T10_ClanOnline_MPCaution,
+    Custom,
+}
+
+/// <summary>
+/// A slot's ready sound. Every name after Off must match a SoundChoice name, because
+/// TryGetSlotSound maps them by name.
+/// </summary>
+internal enum SlotSoundChoice
+{
+    Default,
+    Off,
+    T01_SpellUnlocked,
+    T02_JewelEquip,
+    T03_ChargeTick,
+    T04_ImportantSelect,
+    T05_TraderPurchase,
+    T06_JewelcraftDone,
+    T07_FusionForgeDone,
+    T08_JewelUnequip,
+    T09_Whisper_MPCaution,
+    T10_ClanOnline_MPCaution,
+    Custom,
+}

@@ -192,3 +192,13 @@ internal class ReadyStateMachine
         return $"AbilityId={d.AbilityId.GuidHash} CD={d.RemainingCooldown:F3}/{d.MaxCooldown:F3} Charges={charges} ChargeTimeFill={fill}";
     }
 }
+
+/// <summary>What one Step saw: nothing, a new or removed ability, or a ready trigger.</summary>
+internal enum ReadyEvent
+{
+    None,
+    Reset,
+    ChargeRestored,
+    CompletelyReady,
+    UpgradedToCompletelyReady,
+}
