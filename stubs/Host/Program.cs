@@ -96,7 +96,7 @@ void PrintScreen()
     }
     TextMeshProUGUI help = game.Hud.GetComponentsInChildren<TextMeshProUGUI>(false).FirstOrDefault(t => t.transform.parent?.name == "VampireAuras_EditHelp");
     if (help != null) Console.WriteLine($"help: {help.text.Replace("\n", " / ")}");
-    Console.WriteLine($"cursor: {CursorController.Current}, {(UnityEngine.Cursor.visible ? "visible" : "hidden")}, {UnityEngine.Cursor.lockState}");
+    Console.WriteLine($"cursor: {CursorController.Current} ({(UnityEngine.Cursor.visible ? "visible" : "hidden")}, lock {UnityEngine.Cursor.lockState})");
     Console.WriteLine($"game input: {(game.InputConsumed ? "consumed" : "free")}");
 }
 
