@@ -35,7 +35,7 @@ public class PluginTests
 
         Assert.Contains("VampireAuras is a client mod, skipping on server.", world.Log);
         Assert.False(File.Exists(world.ConfigPath));
-        Assert.Null(Harmony.GetPatchInfo(typeof(AbilityBarParentMapper).GetMethod("OnUpdate")));
+        Assert.Empty(Harmony.GetPatchInfo(typeof(AbilityBarParentMapper).GetMethod("OnUpdate"))?.Owners ?? []);
         Assert.DoesNotContain("Auras created", world.Log);
     }
 
