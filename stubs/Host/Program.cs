@@ -105,4 +105,5 @@ static T Find<T>(Component root, string name) where T : Component
 
 static string Text(TextMeshProUGUI text) => text.enabled ? $"\"{text.text}\"" : "hidden";
 
-static string Effect(Image image) => image.enabled ? image.color.ToString() : "off";
+static string Effect(Image image)
+    => image.enabled ? $"{image.color} {image.sprite?.name ?? "plain"} {((RectTransform)image.transform).rect.width:F0}x{((RectTransform)image.transform).rect.height:F0}" : "off";
