@@ -1,6 +1,7 @@
 // The host example: does the loader's part (roots BepInEx's paths, loads the plug-in through the chainloader
 // stand-in) and the player's part (keys, mouse, casts, HUD, windows) on the game stand-in, one command a line
-// from a script or standard input, and prints what the screen shows. Usage: [--server] [--dir DIR] [SCRIPT]
+// from a script or standard input, and prints what the screen shows.
+// Usage: [--server] [--dir DIR] [--plugin NAME]... [SCRIPT]
 using System;
 using System.Globalization;
 using System.IO;
@@ -17,10 +18,12 @@ using VampireAuras;
 
 string dir = "game", script = null;
 bool server = false;
+var otherPlugins = new System.Collections.Generic.List<string>();
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--server") server = true;
     else if (args[i] == "--dir") dir = args[++i];
+    else if (args[i] == "--plugin") otherPlugins.Add(args[++i]);
     else script = args[i];
 }
 
@@ -28,6 +31,8 @@ Application.productName = server ? "VRisingServer" : "VRising";
 Paths.SetGameRoot(dir);
 var game = new Game();
 var chainloader = new IL2CPPChainloader();
+// Other plug-ins the loader has loaded before this one: only their place in its list.
+foreach (string name in otherPlugins) chainloader.Plugins[name] = new PluginInfo { Metadata = new BepInPlugin(name, name, "1.0.0") };
 BasePlugin plugin = chainloader.LoadPlugin(typeof(VampireAurasPlugin).Assembly);
 
 TextReader input = script != null ? File.OpenText(script) : Console.In;

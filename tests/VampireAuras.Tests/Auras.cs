@@ -8,10 +8,6 @@ namespace VampireAuras.Tests;
 
 public class AurasTests
 {
-    /// <summary>The clone of a slot on the HUD, as the screen shows it.</summary>
-    private static AbilityBarEntry Aura(World world, string key)
-        => world.Game.Hud.GetComponentsInChildren<AbilityBarEntry>(true).SingleOrDefault(e => e.name == "VampireAura_" + key);
-
     [Fact]
     public void TwoCastAbilitiesCountDownOnTheirAurasAndSoundWhenReady()
     {
@@ -33,11 +29,11 @@ public class AurasTests
         world.Game.Cast("Travel");
         world.Game.Frames(3);
 
-        AbilityBarEntry aura = Aura(world, "Dash"), vanilla = world.Game.Entry("Travel");
+        AbilityBarEntry aura = world.Aura("Dash"), vanilla = world.Game.Entry("Travel");
         Assert.All(new Behaviour[] { aura.CooldownText, aura.ChargesText, aura.KeybindText, aura.KeybindComboText, aura.CooldownFillImage, aura.KeybindImage },
             part => Assert.False(part.enabled));
-        Assert.False(aura.GetComponentsInChildren<UnityEngine.UI.Image>(true).Single(i => i.name == "KeybindBackground").enabled);
-        Assert.True(aura.GetComponentsInChildren<UnityEngine.UI.Image>(true).Single(i => i.name == "Icon").enabled);
+        Assert.False(World.Part<UnityEngine.UI.Image>(aura, "KeybindBackground").enabled);
+        Assert.True(World.Part<UnityEngine.UI.Image>(aura, "Icon").enabled);
         Assert.All(new Behaviour[] { vanilla.CooldownText, vanilla.ChargesText, vanilla.KeybindText, vanilla.CooldownFillImage, vanilla.KeybindImage },
             part => Assert.True(part.enabled));
         Assert.Equal(1f, vanilla.Alpha.alpha);
@@ -53,10 +49,10 @@ public class AurasTests
         world.Game.Cast("WeaponSkill1");
         world.Game.Frames(3);
 
-        Assert.Equal(0f, Aura(world, "Weapon2").Alpha.alpha);
-        Assert.Equal(0f, Aura(world, "Spell1").Alpha.alpha);
-        Assert.Equal(0.9f, Aura(world, "Weapon1").Alpha.alpha, 3);
-        Assert.Null(Aura(world, "Ultimate"));
+        Assert.Equal(0f, world.Aura("Weapon2").Alpha.alpha);
+        Assert.Equal(0f, world.Aura("Spell1").Alpha.alpha);
+        Assert.Equal(0.9f, world.Aura("Weapon1").Alpha.alpha, 3);
+        Assert.Null(world.Aura("Ultimate"));
         Assert.Single(world.Log.Split("Slot Ultimate: vanilla entry 'AbilityBarEntry_Ultimate' not found, no Aura for this slot.")[1..]);
         Assert.Contains("5 of 6 Auras created.", world.Log);
     }
@@ -70,18 +66,18 @@ public class AurasTests
         AuraConfig.Enabled.Value = false;
         world.Game.Frames(1);
         Assert.Contains("Auras removed (disabled in config).", world.Log);
-        Assert.Null(Aura(world, "Weapon1"));
+        Assert.Null(world.Aura("Weapon1"));
 
         AuraConfig.Enabled.Value = true;
         world.Game.Frames(1);
-        Assert.NotNull(Aura(world, "Weapon1"));
+        Assert.NotNull(world.Aura("Weapon1"));
 
         world.Game.Leave();
         Assert.Contains("Auras removed (left the world).", world.Log);
-        Assert.Null(Aura(world, "Weapon1"));
+        Assert.Null(world.Aura("Weapon1"));
         world.Game.Enter();
         world.Game.Frames(1);
-        Assert.NotNull(Aura(world, "Weapon1"));
+        Assert.NotNull(world.Aura("Weapon1"));
         Assert.Equal(3, world.Log.Split("6 of 6 Auras created.").Length - 1);
     }
 
@@ -96,10 +92,10 @@ public class AurasTests
 
         world.Game.Frames(1);
         Assert.Contains("Aura Weapon1 is switched off after 3 errors in a row.", world.Log);
-        Assert.False(Aura(world, "Weapon1").gameObject.activeSelf);
+        Assert.False(world.Aura("Weapon1").gameObject.activeSelf);
         world.Game.Cast("Spell1");
         world.Game.Frames(1);
-        Assert.Equal("9", Aura(world, "Spell1").CooldownText.text);
+        Assert.Equal("9", world.Aura("Spell1").CooldownText.text);
     }
 
     [Fact]
@@ -108,7 +104,7 @@ public class AurasTests
         using var world = new World("[2. Appearance]\nIdleOpacity = 0.3\nIdleSizePercent = 50\n");
         world.Game.Cast("WeaponSkill1");
         world.Game.Frames(60);
-        AbilityBarEntry aura = Aura(world, "Weapon1");
+        AbilityBarEntry aura = world.Aura("Weapon1");
         Assert.Equal(0.9f, aura.Alpha.alpha, 3);
         Assert.Equal(0.7f, aura.transform.localScale.x, 3);
 
@@ -134,9 +130,9 @@ public class AurasTests
             "[4.6 Slot: Ultimate (bar slot 7)]\nCustomScale = true\nScale = 2\n");
         world.Game.Frames(200);
 
-        Assert.Equal(1f, Aura(world, "Ultimate").Alpha.alpha, 3);
-        Assert.Equal(3f, Aura(world, "Ultimate").transform.localScale.x, 3);
-        Assert.Equal(0.3f, Aura(world, "Spell1").Alpha.alpha, 3);
-        Assert.Equal(0.7f, Aura(world, "Spell1").transform.localScale.x, 3);
+        Assert.Equal(1f, world.Aura("Ultimate").Alpha.alpha, 3);
+        Assert.Equal(3f, world.Aura("Ultimate").transform.localScale.x, 3);
+        Assert.Equal(0.3f, world.Aura("Spell1").Alpha.alpha, 3);
+        Assert.Equal(0.7f, world.Aura("Spell1").transform.localScale.x, 3);
     }
 }

@@ -10,11 +10,7 @@ namespace VampireAuras.Tests;
 
 public class ReadyEffectsTests
 {
-    private static AbilityBarEntry Aura(World world, string key)
-        => world.Game.Hud.GetComponentsInChildren<AbilityBarEntry>(true).Single(e => e.name == "VampireAura_" + key);
-
-    private static Image Part(AbilityBarEntry aura, string name)
-        => aura.GetComponentsInChildren<Image>(true).Single(i => i.name == name);
+    private static Image Part(AbilityBarEntry aura, string name) => World.Part<Image>(aura, name);
 
     private static AbilityBarEntry.Data Data(int hash, float cooldown, float max, int? charges = null, float? fill = null)
         => new() { AbilityId = new AbilityGuid { GuidHash = hash }, RemainingCooldown = cooldown, MaxCooldown = max, Charges = charges, ChargeTimeFill = fill };
@@ -27,7 +23,7 @@ public class ReadyEffectsTests
         world.Game.Cast("Travel");
         world.Game.Frames(250);
 
-        AbilityBarEntry dash = Aura(world, "Dash");
+        AbilityBarEntry dash = world.Aura("Dash");
         Image glow = Part(dash, "VampireAura_Glow");
         Assert.True(glow.enabled);
         Assert.Equal((0.2f, 0.8f, 1f), (glow.color.r, glow.color.g, glow.color.b));
@@ -52,7 +48,7 @@ public class ReadyEffectsTests
         world.Game.Cast("Travel");
         world.Game.Frames(250);
 
-        AbilityBarEntry dash = Aura(world, "Dash");
+        AbilityBarEntry dash = world.Aura("Dash");
         Assert.False(Part(dash, "VampireAura_Glow").enabled);
         Assert.False(Part(dash, "VampireAura_Flash").enabled);
         Assert.Equal(0.7f, dash.transform.localScale.x, 3);
@@ -139,12 +135,8 @@ public class ReadyEffectsTests
         world.Game.Frames(1);
         Plays.Plays.Clear();
 
-        UnityEngine.Input.SetKey(KeyCode.PageDown, true);
-        world.Game.Frames(1);
-        UnityEngine.Input.SetKey(KeyCode.PageDown, false);
-        UnityEngine.Input.SetKey(KeyCode.PageUp, true);
-        world.Game.Frames(1);
-        UnityEngine.Input.SetKey(KeyCode.PageUp, false);
+        world.Press(KeyCode.PageDown);
+        world.Press(KeyCode.PageUp);
 
         Assert.Equal(new[] { ("event:/UI/Social/UI_Social_Clan_Member_Comes_Online", 0.4f), ("event:/UI/Spellbook/UI_Spellbook_Unlock_Spell_Unlocked_CS_OPTIMIZED_STEREO", 0.4f) },
             Plays.Plays);

@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using GameStandIn;
+using ProjectM.UI;
 using UnityEngine;
 using Xunit;
 
@@ -63,6 +65,21 @@ internal sealed class World : IDisposable
     internal BasePlugin Plugin { get; }
     internal string ConfigPath => Path.Combine(Paths.ConfigPath, VampireAurasPlugin.PluginGUID + ".cfg");
     internal string Log => _log.ToString();
+
+    /// <summary>The Aura of a slot on the HUD, null when there is none.</summary>
+    internal AbilityBarEntry Aura(string key)
+        => Game.Hud.GetComponentsInChildren<AbilityBarEntry>(true).SingleOrDefault(e => e.name == "VampireAura_" + key);
+
+    internal static T Part<T>(Component aura, string name) where T : Component
+        => aura.GetComponentsInChildren<T>(true).Single(c => c.name == name);
+
+    /// <summary>The keys go down together for one frame.</summary>
+    internal void Press(params KeyCode[] keys)
+    {
+        foreach (KeyCode key in keys) UnityEngine.Input.SetKey(key, true);
+        Game.Frame();
+        foreach (KeyCode key in keys) UnityEngine.Input.SetKey(key, false);
+    }
 
     public void Dispose()
     {
