@@ -1,6 +1,5 @@
 // Stand-in for TextMesh Pro (TMPro): a text graphic that keeps its settings; no renderer, so its preferred
 // size is estimated from the longest line and the line count times the font size.
-using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;

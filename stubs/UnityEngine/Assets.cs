@@ -1,8 +1,5 @@
 // Stand-in for UnityEngine's assets (Texture2D, Sprite, Material) and their enums, and UnityEngine.UI's
 // Graphic, Image and LayoutElement. No renderer: they keep what they are given.
-using System;
-using UnityEngine;
-
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
