@@ -3,7 +3,6 @@
 // its two sound systems. The host example and the tests drive this same game.
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using ProjectM;
 using ProjectM.UI;
 using Stunlock.Fmod;
@@ -36,6 +35,8 @@ namespace GameStandIn
         };
 
         private readonly Ability[] _abilities = new Ability[SlotNames.Length];
+        /// <summary>Each vanilla entry's icon, kept when the bar is built.</summary>
+        private readonly Image[] _iconImages = new Image[SlotNames.Length];
         private readonly Dictionary<int, Sprite> _icons = new();
         private GameObject _bar;
 
@@ -107,7 +108,7 @@ namespace GameStandIn
             Mapper = new AbilityBarParentMapper { Game = this, _AbilityBarParent = parent, _AbilityBarParentBinderSystem = new AbilityBarParentBinderSystem() };
         }
 
-        private static AbilityBarEntry BuildEntry(int index, RectTransform bar)
+        private AbilityBarEntry BuildEntry(int index, RectTransform bar)
         {
             GameObject go = Child("AbilityBarEntry_" + SlotNames[index], bar, EntrySize);
             var rt = (RectTransform)go.transform;
@@ -115,7 +116,7 @@ namespace GameStandIn
             rt.anchoredPosition = new Vector2(EntrySize / 2f + index * (EntrySize + 8f), 0f);
             var entry = go.AddComponent<AbilityBarEntry>();
             entry.Alpha = go.AddComponent<CanvasGroup>();
-            Child("Icon", rt, EntrySize).AddComponent<Image>();
+            _iconImages[index] = Child("Icon", rt, EntrySize).AddComponent<Image>();
             entry.CooldownFillImage = Child("CooldownFill", rt, EntrySize).AddComponent<Image>();
             entry.CooldownText = Child("CooldownText", rt, 40f).AddComponent<TextMeshProUGUI>();
             entry.ChargesText = Child("ChargesText", rt, 20f).AddComponent<TextMeshProUGUI>();
@@ -155,7 +156,7 @@ namespace GameStandIn
                 a.Tick(Time.unscaledDeltaTime);
                 a.Fill(data[i]);
                 AbilityBarEntry entry = mapper._AbilityBarParent.Entries[i];
-                Image icon = entry.GetComponentsInChildren<Image>(true).First(img => img.name == "Icon");
+                Image icon = _iconImages[i];
                 icon.sprite = a.Hash == 0 ? null : Icon(a.Hash);
                 icon.enabled = a.Hash != 0;
                 entry.CooldownFillImage.fillAmount = a.Remaining > 0f ? a.Remaining / a.Cooldown : 0f;
