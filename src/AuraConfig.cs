@@ -80,10 +80,12 @@ internal class Hotkey
         // GetKeyDown is true only on the press frame, so a held key fires once.
         if (kc == KeyCode.None || !Input.GetKeyDown(kc)) return false;
 
-        bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-        bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
+        // The bound key is not its own modifier, so a modifier key such as LeftControl can be the hotkey.
+        bool Held(KeyCode k) => k != kc && Input.GetKey(k);
+        bool shift = Held(KeyCode.LeftShift) || Held(KeyCode.RightShift);
+        bool ctrl = Held(KeyCode.LeftControl) || Held(KeyCode.RightControl);
         // AltGr counts as Alt.
-        bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.AltGr);
+        bool alt = Held(KeyCode.LeftAlt) || Held(KeyCode.RightAlt) || Held(KeyCode.AltGr);
 
         switch (Modifier.Value)
         {

@@ -110,6 +110,12 @@ public class EditModeTests
         world.Press(KeyCode.LeftShift, KeyCode.F9);
         Assert.False(EditMode.Active);
         Assert.Contains("Edit mode is only available while the HUD is visible.", world.Log);
+
+        // A modifier key can itself be the hotkey.
+        world.Game.SetHudVisible(true);
+        AuraConfig.EditModeKey.Key.Value = HotkeyKey.LeftControl;
+        world.Press(KeyCode.LeftShift, KeyCode.LeftControl);
+        Assert.True(EditMode.Active);
     }
 
     [Fact]
