@@ -127,11 +127,11 @@ namespace VampireAuras
             File = cfg;
             // This attribute instance only serves as owner metadata for the second ConfigFile. Its
             // GUID matches the prefix of both file names.
-            var guid = new BepInEx.BepInPlugin("com.zenroVel.VampireAuras", "VampireAuras", "1.0.0");
+            var owner = new BepInEx.BepInPlugin(VampireAurasPlugin.PluginGUID, VampireAurasPlugin.PluginName, VampireAurasPlugin.PluginVersion);
             // The layout file sits next to the main config under the same config folder, with its
             // own file name. The true argument makes BepInEx write the file straight away, so it
             // exists even before the edit mode saves anything.
-            LayoutFile = new ConfigFile(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, LayoutFileName), true, guid);
+            LayoutFile = new ConfigFile(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, LayoutFileName), true, owner);
 
             // Descriptions start with a capital letter and end with a full stop.
             Enabled = cfg.Bind(SectionGeneral, "Enabled", true,

@@ -218,7 +218,7 @@ internal static class AuraManager
             {
                 LogExceptionOnce($"Aura {controller.Slot.Key}", ex);
                 if (controller.RecordError())
-                    Log.LogWarning($"Aura {controller.Slot.Key} is switched off after {3} errors in a row. " +
+                    Log.LogWarning($"Aura {controller.Slot.Key} is switched off after {AuraSlotController.MaxConsecutiveErrors} errors in a row. " +
                                    "It comes back when the Auras are rebuilt (re-entering the world, or Enabled off and on).");
             }
         }

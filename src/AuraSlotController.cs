@@ -189,7 +189,7 @@ internal class AuraSlotController
 
         // Only the configured scale is clamped to 0.4..3, so the product can leave that range. For
         // example, 3 * 1.2 * 1 = 3.6.
-        float s = Mathf.Clamp(Slot.EffectiveScale, 0.4f, 3f) * pulseScale * CurrentIdleSizeFactor();
+        float s = Mathf.Clamp(Slot.EffectiveScale, AuraConfig.MinScale, AuraConfig.MaxScale) * pulseScale * CurrentIdleSizeFactor();
         _rt.localScale = new Vector3(s, s, 1f);
     }
 

@@ -64,12 +64,12 @@ internal static class EditMode
         {
             AuraConfig.LayoutFile.Save();
             VampireAurasPlugin.Log.LogInfo(
-                $"Edit mode OFF ({reason}). Positions and sizes saved to {"com.zenroVel.VampireAuras.Layout.cfg"}.");
+                $"Edit mode OFF ({reason}). Positions and sizes saved to {AuraConfig.LayoutFileName}.");
         }
         catch (System.Exception ex)
         {
             VampireAurasPlugin.Log.LogError(
-                $"Edit mode OFF ({reason}), but saving {"com.zenroVel.VampireAuras.Layout.cfg"} failed: {ex.Message}");
+                $"Edit mode OFF ({reason}), but saving {AuraConfig.LayoutFileName} failed: {ex.Message}");
         }
         finally
         {
@@ -136,7 +136,7 @@ internal static class EditMode
                     // Uses the same 0.4 to 3 range as the wheel, rounded to three decimals, e.g.
                     // 1.23456 becomes 1.235.
                     float ratio = UnityEngine.Mathf.Round(
-                        UnityEngine.Mathf.Clamp(_dragged.ScaleMatchingSource(), 0.4f, 3f) * 1000f) / 1000f;
+                        UnityEngine.Mathf.Clamp(_dragged.ScaleMatchingSource(), AuraConfig.MinScale, AuraConfig.MaxScale) * 1000f) / 1000f;
                     // Only writes on a real change, so holding the aura at the snap point does not
                     // rewrite the same value every frame.
                     if (!UnityEngine.Mathf.Approximately(slot.Scale.Value, ratio))
@@ -163,7 +163,7 @@ internal static class EditMode
             if (Mathf.Abs(scroll) > 0.01f)
             {
                 float current = target2.Slot.EffectiveScale;
-                float next = Mathf.Clamp(current + Mathf.Sign(scroll) * ScaleStep, 0.4f, 3f);
+                float next = Mathf.Clamp(current + Mathf.Sign(scroll) * ScaleStep, AuraConfig.MinScale, AuraConfig.MaxScale);
                 // Rounded to two decimals, e.g. an EffectiveScale of 1.237 plus 0.05 gives 1.287,
                 // stored as 1.29.
                 target2.Slot.Scale.Value = Mathf.Round(next * 100f) / 100f;
