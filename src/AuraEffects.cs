@@ -162,7 +162,7 @@ internal class AuraEffects
 
     // ---------------- timed effect ----------------
 
-    /// <summary>Feed a <see cref="ReadyEvent"/> produced by <see cref="ReadyTracker"/>.</summary>
+    /// <summary>Feed a <see cref="ReadyEvent"/> produced by <see cref="ReadyStateMachine"/>.</summary>
     internal void OnReadyEvent(ReadyEvent ev)
     {
         switch (ev)
@@ -221,8 +221,8 @@ internal class AuraEffects
     private void PlayReadySound()
     {
         if (!AuraConfig.Enabled.Value || !_slot.Enabled.Value) return;
-        if (AuraConfig.TryGetSlotSound(_slot, out var guid, out var volume))
-            ReadySound.Play(guid, volume);
+        if (AuraConfig.TryGetSlotSound(_slot, out var path, out var volume))
+            ReadySound.Play(path, volume);
     }
 
     internal void Tick(float dt, bool busy)

@@ -448,14 +448,14 @@ internal static class AuraManager
         if (_soundCheckIndex < 0) _soundCheckIndex = backward ? choices.Count - 1 : 0;
         else _soundCheckIndex = (_soundCheckIndex + (backward ? -1 : 1) + choices.Count) % choices.Count;
 
-        SoundChoice choice2 = choices[_soundCheckIndex];
-        bool played = ReadySound.Play(AuraConfig.SoundPath(choice2), AuraConfig.SoundVolume.Value);
+        SoundChoice checkedChoice = choices[_soundCheckIndex];
+        bool played = ReadySound.Play(AuraConfig.SoundPath(checkedChoice), AuraConfig.SoundVolume.Value);
         string keys = AuraConfig.SoundCheckPreviousKey.IsBound
             ? $"{AuraConfig.SoundCheckKey}: next, {AuraConfig.SoundCheckPreviousKey}: previous"
             : $"{AuraConfig.SoundCheckKey}: next";
 
         // Shown 1-based, so "1/5" is index 0.
-        _soundCheckText = $"Sound check {_soundCheckIndex + 1}/{choices.Count}: {choice2}" + (played ? "" : " (could not be played)")
+        _soundCheckText = $"Sound check {_soundCheckIndex + 1}/{choices.Count}: {checkedChoice}" + (played ? "" : " (could not be played)")
                           + "   |   " + keys;
         _soundCheckUntil = Time.unscaledTime + SoundCheckShowSeconds;
         Log.LogInfo(_soundCheckText);

@@ -156,31 +156,31 @@ internal static class EditMode
 
         // While dragging, the wheel and middle click act on the dragged aura even if another one
         // is hovered.
-        AuraSlotController? target2 = _dragged ?? hovered;
-        if (target2 != null)
+        AuraSlotController? focused = _dragged ?? hovered;
+        if (focused != null)
         {
             float scroll = Input.mouseScrollDelta.y;
             if (Mathf.Abs(scroll) > 0.01f)
             {
-                float current = target2.Slot.EffectiveScale;
+                float current = focused.Slot.EffectiveScale;
                 float next = Mathf.Clamp(current + Mathf.Sign(scroll) * ScaleStep, AuraConfig.MinScale, AuraConfig.MaxScale);
                 // Rounded to two decimals, e.g. an EffectiveScale of 1.237 plus 0.05 gives 1.287,
                 // stored as 1.29.
-                target2.Slot.Scale.Value = Mathf.Round(next * 100f) / 100f;
-                if (!target2.Slot.CustomScale.Value)
-                    target2.Slot.CustomScale.Value = true;
+                focused.Slot.Scale.Value = Mathf.Round(next * 100f) / 100f;
+                if (!focused.Slot.CustomScale.Value)
+                    focused.Slot.CustomScale.Value = true;
             }
 
             // This only clears the flag; the stored Scale value is left as it is.
             if (Input.GetMouseButtonDown(2))
-                target2.Slot.CustomScale.Value = false;
+                focused.Slot.CustomScale.Value = false;
         }
 
         // Every controller is rewritten each frame, so the previous target loses its highlight and
         // snap mark.
         foreach (AuraSlotController c in controllers)
         {
-            c.EditHighlighted = c == target2;
+            c.EditHighlighted = c == focused;
             c.EditSnapped = snappedThisFrame && c == _dragged;
         }
     }

@@ -245,11 +245,11 @@ internal static class ReadySound
             // and then goes ahead without it.
             if (!audioFound && now - _dumpFirstTry < DumpWaitForAudioSeconds) return false;
 
-            var sb = new System.Collections.Generic.List<string>();
+            var lines = new System.Collections.Generic.List<string>();
             int eventCount = 0;
             // These buffers are reused across every bank and event call.
             string? bankPath = null;
-            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<FMOD.Studio.EventDescription>? list = null;
+            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<FMOD.Studio.EventDescription>? eventDescriptions = null;
             string? eventPath = null;
             for (int m = 0; m < managers.Count; m++)
             {
@@ -262,11 +262,11 @@ internal static class ReadySound
                 {
                     FMOD.Studio.Bank bank = allBanks![b];
                     bank.getPath(ref bankPath);
-                    bank.getEventList(ref list);
-                    int count = list != null ? list.Length : 0;
+                    bank.getEventList(ref eventDescriptions);
+                    int count = eventDescriptions != null ? eventDescriptions.Length : 0;
                     for (int i = 0; i < count; i++)
                     {
-                        list![i].getPath(ref eventPath);
+                        eventDescriptions![i].getPath(ref eventPath);
                         // Events without a path are left out of the file.
                         if (!string.IsNullOrEmpty(eventPath))
                             events.Add(eventPath + "    [" + bankPath + "]");
@@ -275,13 +275,13 @@ internal static class ReadySound
 
                 events.Sort(StringComparer.OrdinalIgnoreCase);
                 eventCount += events.Count;
-                sb.Add($"===== Sound system {m + 1} of {managers.Count}{(IsAudioManager(banks) ? " (audio: UI/SFX banks)" : "")}: {events.Count} events, banks: {string.Join(", ", banks)}");
-                sb.AddRange(events);
-                sb.Add("");
+                lines.Add($"===== Sound system {m + 1} of {managers.Count}{(IsAudioManager(banks) ? " (audio: UI/SFX banks)" : "")}: {events.Count} events, banks: {string.Join(", ", banks)}");
+                lines.AddRange(events);
+                lines.Add("");
             }
 
             string file = Path.Combine(Paths.BepInExRootPath, DumpFileName);
-            File.WriteAllLines(file, sb);
+            File.WriteAllLines(file, lines);
             _dumped = true;
             VampireAurasPlugin.Log.LogInfo($"Sound events dumped: {eventCount} events from {managers.Count} sound system(s){(audioFound ? "" : ", audio system not found")} to {file}");
             return true;
