@@ -117,13 +117,13 @@ internal class AuraMirror
             Sprite sprite = src.sprite;
             if (dst.sprite != sprite)
                 dst.sprite = sprite;
-            Material material = ((Graphic)src).material;
-            if (((Graphic)dst).material != material)
-                ((Graphic)dst).material = material;
+            Material material = src.material;
+            if (dst.material != material)
+                dst.material = material;
             // fillAmount and color are written every frame, while sprite and material are compared
             // first.
             dst.fillAmount = src.fillAmount;
-            ((Graphic)dst).color = ((Graphic)src).color;
+            dst.color = src.color;
         }
 
         for (int i = 0; i < _srcTexts.Length; i++)
@@ -139,7 +139,7 @@ internal class AuraMirror
             string text = src.text;
             if (dst.text != text)
                 dst.text = text;
-            ((Graphic)dst).color = ((Graphic)src).color;
+            dst.color = src.color;
         }
 
         for (int i = 0; i < _srcGroups.Length; i++)
